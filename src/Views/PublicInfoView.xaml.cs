@@ -1,0 +1,20 @@
+using EldaNex.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace EldaNex.Views
+{
+
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PublicInfoView : ContentPage
+    {
+        public PublicInfoView()
+        {
+            // Must run before binding so the XAML elements exist.
+            InitializeComponent();
+            // Passes the page itself and true, which the opening paragraph describes as selecting
+            // public mode.
+            BindingContext = new PublicInfoViewModel(this, true);
+        }
+    }
+}

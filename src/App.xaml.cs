@@ -1,5 +1,4 @@
 using EldaNex.Services;
-using EldaNex.Services.Interface;
 using EldaNex.Services.Model;
 using EldaNex.Views;
 using Xamarin.Essentials;

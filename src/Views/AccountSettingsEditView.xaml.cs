@@ -13,7 +13,7 @@ namespace EldaNex.Views
             InitializeComponent();
             // Every XAML binding, including the loading overlay's IsActivityIndicatorRunning,
             // resolves against this view model.
-            this.BindingContext = new AccountSettingsViewModel(this, false);
+            this.BindingContext = new AccountSettingsViewModel(this, lorsaniaUser);
         }
     }
 }

@@ -1058,8 +1058,8 @@ namespace EldaNex.ViewModels
                     }
 
                     LocalFileService localFileService = new LocalFileService(_page);
-                    // The file name is always "PrivateInfo" with extension "pdf". What happens
-                    // when a file of that name already exists depends on LocalFileService.
+                    // The file name is always "PrivateInfo" with extension "pdf". LocalFileService
+                    // replaces a file of that name.
                     await localFileService.SaveAsync(bytes, "PrivateInfo", "pdf");
 
                     IsBusy = false;

@@ -8,7 +8,6 @@ namespace EldaNex.Views
     ///<summary>
     /// Where the user fills out more personal information
     ///</summary>
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PrivateInfoEditView : ContentPage
     {
         /// <summary>

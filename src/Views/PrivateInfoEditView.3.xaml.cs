@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace EldaNex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PrivateInfoEditView : ContentPage
     {
         private DataTemplate CreateMedicalRecordTemplate()

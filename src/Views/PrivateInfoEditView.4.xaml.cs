@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using EldaNex.ViewModels;
-using EldaNex.Base;
 using Plugin.Settings;
 using Plugin.FilePicker;
 using Plugin.FilePicker.Abstractions;
@@ -12,7 +11,6 @@ using Image = Xamarin.Forms.Image;
 
 namespace EldaNex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PrivateInfoEditView : ContentPage
     {
 

@@ -9,7 +9,7 @@ namespace EldaNex.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PrivateInfoEditView : ContentPage
 	{
-		public PrivateInfoEditView ()
+		public PrivateInfoEditView (PrivateLorsaniaUser privateLorsaniaUser)
 		{
 			InitializeComponent ();
 
@@ -79,6 +79,15 @@ namespace EldaNex.Views
             });
 
             BindableLayout.SetItemTemplate(vaccinationsLayout, dataTemplate);
+            BindableLayout.SetItemTemplate(medicationsLayout, CreateMedicationTemplate());
+            BindableLayout.SetItemTemplate(medicalRecordsLayout, CreateMedicalRecordTemplate());
+            BindableLayout.SetItemTemplate(medicalScansLayout, new DataTemplate(LoadDataTemplate));
+            BindableLayout.SetItemTemplate(bloodResultsLayout, CreateBloodResultItemTemplate());
+            BindableLayout.SetItemTemplate(urineResultsLayout, CreateUrineResultItemTemplate());
+            BindableLayout.SetItemTemplate(otherResultsLayout, new DataTemplate(new OtherResultItemTemplate { parentValues = new object[] { this } }.LoadDataTemplate));
+            BindableLayout.SetItemTemplate(otherInformationsLayout, CreateOtherInfoItemTemplate());
+
+            BindingContext = new PrivateInfoViewModel(this, privateLorsaniaUser);
         }
     }
 }

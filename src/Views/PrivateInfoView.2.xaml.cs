@@ -4,14 +4,8 @@ using Xamarin.Forms.Xaml;
 
 namespace EldaNex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PrivateInfoView : ContentPage
 	{
-		public PrivateInfoView ()
-		{
-			InitializeComponent ();
-		}
-
 		/// <summary>
 		/// Two equal star columns give file name and date half the row width each.
 		/// </summary>

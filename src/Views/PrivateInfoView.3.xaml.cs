@@ -8,19 +8,14 @@ using Xamarin.Forms.Xaml;
 
 namespace EldaNex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PrivateInfoView : ContentPage
     {
-        public PrivateInfoView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds one row per result document: the underlined, tappable file name in the left
-        /// column and its date in the right, each half the width.
+        /// column and its date in the right, each half the width. The layout given is the list
+        /// the rows go into; its context supplies LoadDocumentCommand.
         /// </summary>
-        private DataTemplate CreateOtherResultItemTemplate()
+        private DataTemplate CreateOtherResultItemTemplate(StackLayout layout)
         {
             return new DataTemplate(() =>
             {
@@ -52,7 +47,7 @@ namespace EldaNex.Views
                 // BindingContext; binding it to the list's context lets it find
                 // LoadDocumentCommand, which lives on the page view model rather than on each
                 // item.
-                loadDocumentTap.SetBinding(BindingContextProperty, new Binding("BindingContext", source: otherResultsLayout));
+                loadDocumentTap.SetBinding(BindingContextProperty, new Binding("BindingContext", source: layout));
                 loadDocumentTap.SetBinding(TapGestureRecognizer.CommandProperty, "LoadDocumentCommand");
                 // Passes the row's own item as the command parameter, since the recognizer's
                 // BindingContext is now the page view model, not the item.

@@ -9,7 +9,6 @@ using EldaNex.Services;
 
 namespace EldaNex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PublicInfoEditView : ContentPage
     {
         /// <summary>

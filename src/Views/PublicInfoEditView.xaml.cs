@@ -9,7 +9,7 @@ namespace EldaNex.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PublicInfoEditView : ContentPage
     {
-        public PublicInfoEditView()
+        public PublicInfoEditView(PublicLorsaniaUser publicLorsaniaUser)
         {
             InitializeComponent();
 
@@ -17,6 +17,9 @@ namespace EldaNex.Views
             // differ.
             BindableLayout.SetItemTemplate(vaccinationsLayout, CreateItemTemplate(vaccinationsLayout, "Vaccination", "DeleteVaccineCommand"));
             BindableLayout.SetItemTemplate(allergiesLayout, CreateItemTemplate(allergiesLayout, "Allergy", "DeleteAllergyCommand"));
+            BindableLayout.SetItemTemplate(medicationsLayout, CreateMedicationItemTemplate());
+
+            BindingContext = new PublicInfoViewModel(this, publicLorsaniaUser);
         }
 
         // Builds a row with an editable entry and a delete button bound to the owning layout's context.

@@ -3,14 +3,8 @@ using Xamarin.Forms.Xaml;
 
 namespace EldaNex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PublicInfoView : ContentPage
 	{
-		public PublicInfoView ()
-		{
-			InitializeComponent ();
-		}
-
 		/// <summary>
 		/// Each read builds a new DataTemplate rather than reusing one.
 		/// </summary>

@@ -12,6 +12,9 @@ namespace EldaNex.Views
         {
             // Must run before binding so the XAML elements exist.
             InitializeComponent();
+            BindableLayout.SetItemTemplate(vaccinationsLayout, VaccinationItemTemplate);
+            BindableLayout.SetItemTemplate(allergiesLayout, AllergyItemTemplate);
+            BindableLayout.SetItemTemplate(medicationsLayout, MedicationItemTemplate);
             // Passes the page itself and true, which the opening paragraph describes as selecting
             // public mode.
             BindingContext = new PublicInfoViewModel(this, true);

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace EldaNex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class PublicSOSInfoView : ContentPage
 	{
 		private DataTemplate CreateVaccinationTemplate() {

@@ -11,6 +11,9 @@ namespace EldaNex.Views
         public PublicSOSInfoView(PublicLorsaniaUser publicLorsaniaUser)
         {
             InitializeComponent();
+            BindableLayout.SetItemTemplate(vaccinationsLayout, CreateVaccinationTemplate());
+            BindableLayout.SetItemTemplate(allergiesLayout, CreateAllergyTemplate());
+            BindableLayout.SetItemTemplate(medicationsLayout, CreateMedicationTemplate());
 
             // The view model gets this page and the user's public data, so bindings resolve only
             // after InitializeComponent has built the controls.

@@ -24,6 +24,7 @@ namespace EldaNex.Host
         private readonly List<Alert> _alerts = new List<Alert>();
         private readonly HashSet<Page> _held = new HashSet<Page>();
         private readonly List<Page> _shown = new List<Page>();
+        private readonly List<WeakReference<Page>> _released = new List<WeakReference<Page>>();
         private int _syncScheduled;
         private volatile bool _disposed;
 
@@ -578,6 +579,11 @@ namespace EldaNex.Host
                 _held.Remove(page);
                 Unwatch(page);
                 page.IsPlatformEnabled = false;
+                lock (_released)
+                {
+                    _released.RemoveAll(r => !r.TryGetTarget(out _));
+                    _released.Add(new WeakReference<Page>(page));
+                }
             }
         }
 
@@ -743,7 +749,30 @@ namespace EldaNex.Host
             var alert = Alert;
             return $"page {pageName}, {Context.Pending} queued for the UI thread, {Context.Operations} async operation(s) running, "
                 + $"{Context.RunningTimers} timer(s), alert: {(alert == null ? "none" : alert.ToString())}, "
-                + $"file picker: {(CrossFilePicker.Current.IsWaiting ? "open" : "closed")}";
+                + $"file picker: {(CrossFilePicker.Current.IsWaiting ? "open" : "closed")}{Stranded()}";
+        }
+
+        /// <summary>
+        /// Pages the phone no longer holds whose alerts wait (as on a phone, they never show): the
+        /// usual reason why an operation never ends.
+        /// </summary>
+        private string Stranded()
+        {
+            var pending = typeof(Page).GetField("_pendingActions", BindingFlags.Instance | BindingFlags.NonPublic);
+            var names = new List<string>();
+            lock (_released)
+            {
+                foreach (var reference in _released)
+                {
+                    if (reference.TryGetTarget(out var page) && pending?.GetValue(page) is System.Collections.ICollection actions
+                        && actions.Count > 0)
+                    {
+                        names.Add(page.GetType().Name);
+                    }
+                }
+            }
+            return names.Count == 0 ? ""
+                : $"; an alert waits on a page no longer on the screen, which a phone never shows: {string.Join(", ", names)}";
         }
     }
 }

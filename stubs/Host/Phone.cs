@@ -431,7 +431,15 @@ namespace EldaNex.Host
         {
             for (var i = _shown.Count - 1; i >= 0; i--)
             {
-                _shown[i].SendDisappearing();
+                try
+                {
+                    _shown[i].SendDisappearing();
+                }
+                catch (Exception error)
+                {
+                    // The app is ending anyway; the rest of the clean-up must still happen.
+                    Console.Error.WriteLine($"Ending the app: {_shown[i].GetType().Name} threw on Disappearing: {error.Message}");
+                }
             }
             _shown.Clear();
             foreach (var page in _held)

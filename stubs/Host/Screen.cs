@@ -93,8 +93,18 @@ namespace EldaNex.Host
             }
             foreach (var item in page.ToolbarItems)
             {
-                var text = !string.IsNullOrEmpty(item.Text) ? item.Text : FileName(item.IconImageSource);
-                controls.Add(new Control { Kind = "toolbar", Text = text, Element = item, IsEnabled = item.IsEnabled, Interactive = true });
+                // Named by its text, else its icon's file name; with both, the icon is its caption.
+                var icon = FileName(item.IconImageSource);
+                var hasText = !string.IsNullOrEmpty(item.Text);
+                controls.Add(new Control
+                {
+                    Kind = "toolbar",
+                    Text = hasText ? item.Text : icon,
+                    Caption = hasText ? icon : null,
+                    Element = item,
+                    IsEnabled = item.IsEnabled,
+                    Interactive = true,
+                });
             }
             var reader = new Walker(controls);
             reader.Walk(page, inRow: false);

@@ -22,8 +22,7 @@ namespace EldaNex.Services
         /// </summary>
         public async Task SaveAsync(byte[] bytes, string name, string extension)
         {
-            var folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            Directory.CreateDirectory(folder);
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
             var path = Path.Combine(folder, string.IsNullOrEmpty(extension) ? name : name + "." + extension);
             File.WriteAllBytes(path, bytes);
             await _page.DisplayAlert("File saved", "Saved to " + path, "Ok");

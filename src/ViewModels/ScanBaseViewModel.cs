@@ -131,6 +131,7 @@ namespace EldaNex.ViewModels
 
         void OnPageDisappearing(object sender, EventArgs args)
         {
+            CrossNFC.Current.OnMessageReceived -= OnMessageReceived;
             if (IsListening)
             {
                 StopListening();

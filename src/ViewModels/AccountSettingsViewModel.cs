@@ -443,19 +443,18 @@ namespace EldaNex.ViewModels
         }
 
         /// <summary>
-        /// Returns at the first difference it finds. The date of birth is checked first, then
-        /// email, then the remaining fields. Reaching the email check resets _updateDateOfBirth,
-        /// and reaching the name, phone and implant check resets _updateEmail.
+        /// Sets the date of birth and email flags, then tells whether any field differs.
         /// </summary>
         private bool AnyChanges()
         {
-            // When no date is stored, any picked date counts as a change.
-            if (DateOfBirth != DateTime.Now)
+            _updateDateOfBirth = false;
+            // When no date is stored, the picker shows today, so any other picked date counts as a
+            // change.
+            if (DateOfBirth.Date != DateTime.Now.Date)
             {
                 if (_lorsaniaUser.DateOfBirth == null)
                 {
                     _updateDateOfBirth = true;
-                    return true;
                 }
             }
             // Compares only day, month and year, so a different time of day is not treated as a
@@ -466,17 +465,11 @@ namespace EldaNex.ViewModels
                 && DateOfBirth.Year == _lorsaniaUser.DateOfBirth?.Year))
             {
                 _updateDateOfBirth = true;
-                return true;
             }
-            _updateDateOfBirth = false;
             // Throws if Email is null, and compares the lower-case form against the stored value.
-            if (Email.ToLower() != _lorsaniaUser.Email)
-            {
-                _updateEmail = true;
-                return true;
-            }
-            _updateEmail = false;
-            if (Name != _lorsaniaUser.Name
+            _updateEmail = Email.ToLower() != _lorsaniaUser.Email;
+            if (_updateDateOfBirth || _updateEmail
+                || Name != _lorsaniaUser.Name
                 || PhoneNumber != _lorsaniaUser.PhoneNumber
                 || ImplantId != _lorsaniaUser.ImplantId)
             {

@@ -1627,6 +1627,20 @@ namespace EldaNex.ViewModels
         /// </summary>
         private async Task UpdateMedicalRecords()
         {
+            // Delete removed medical records first, so that a new record of the same name keeps its file
+            foreach (var rec in _deletedMedicalRecords)
+            {
+                var originalMed = _originalMedicalRecords.Find(x => x.Id == rec.Id);
+                if (originalMed != null)
+                {
+                    // The stored file is deleted first, and the record is only deleted when that
+                    // succeeds, so a record never outlives a failed file delete.
+                    if (await _apiServices.DeleteDocumentAsync("medicalrecords", rec.FileName, Settings.AccessToken))
+                    {
+                        await _apiServices.DeletePrivateMedicalRecordAsync(rec.Id, Settings.AccessToken);
+                    }
+                }
+            }
             // Create new entries and update existing entries
             foreach (var rec in MedicalRecords)
             {
@@ -1669,20 +1683,6 @@ namespace EldaNex.ViewModels
                     }
                 }
             }
-            // Delete removed medical records
-            foreach (var rec in _deletedMedicalRecords)
-            {
-                var originalMed = _originalMedicalRecords.Find(x => x.Id == rec.Id);
-                if (originalMed != null)
-                {
-                    // The stored file is deleted first, and the record is only deleted when that
-                    // succeeds, so a record never outlives a failed file delete.
-                    if (await _apiServices.DeleteDocumentAsync("medicalrecords", rec.FileName, Settings.AccessToken))
-                    {
-                        await _apiServices.DeletePrivateMedicalRecordAsync(rec.Id, Settings.AccessToken);
-                    }
-                }
-            }
         }
 
         /// <summary>
@@ -1690,6 +1690,18 @@ namespace EldaNex.ViewModels
         /// </summary>
         private async Task UpdateMedicalScans()
         {
+            // Delete removed medical scans
+            foreach (var sc in _deletedMedicalScans)
+            {
+                var originalScan = _originalMedicalScans.Find(x => x.Id == sc.Id);
+                if (originalScan != null)
+                {
+                    if (await _apiServices.DeleteDocumentAsync("medicalscans", sc.FileName, Settings.AccessToken))
+                    {
+                        await _apiServices.DeletePrivateMedicalScanAsync(sc.Id, Settings.AccessToken);
+                    }
+                }
+            }
             // Create new entries and update existing entries
             foreach (var sc in MedicalScans)
             {
@@ -1726,18 +1738,6 @@ namespace EldaNex.ViewModels
                     }
                 }
             }
-            // Delete removed medical scans
-            foreach (var sc in _deletedMedicalScans)
-            {
-                var originalScan = _originalMedicalScans.Find(x => x.Id == sc.Id);
-                if (originalScan != null)
-                {
-                    if (await _apiServices.DeleteDocumentAsync("medicalscans", sc.FileName, Settings.AccessToken))
-                    {
-                        await _apiServices.DeletePrivateMedicalScanAsync(sc.Id, Settings.AccessToken);
-                    }
-                }
-            }
         }
 
         /// <summary>
@@ -1746,6 +1746,18 @@ namespace EldaNex.ViewModels
         /// </summary>
         private async Task UpdateBloodResults()
         {
+            // Delete removed blood results
+            foreach (var res in _deletedBloodResults)
+            {
+                var originalRes = _originalBloodResults.Find(x => x.Id == res.Id);
+                if (originalRes != null)
+                {
+                    if (await _apiServices.DeleteDocumentAsync("bloodresults", res.FileName, Settings.AccessToken))
+                    {
+                        await _apiServices.DeletePrivateBloodResultAsync(res.Id, Settings.AccessToken);
+                    }
+                }
+            }
             // Create new entries and update existing entries
             foreach (var res in BloodResults)
             {
@@ -1784,18 +1796,6 @@ namespace EldaNex.ViewModels
                     }
                 }
             }
-            // Delete removed blood results
-            foreach (var res in _deletedBloodResults)
-            {
-                var originalRes = _originalBloodResults.Find(x => x.Id == res.Id);
-                if (originalRes != null)
-                {
-                    if (await _apiServices.DeleteDocumentAsync("bloodresults", res.FileName, Settings.AccessToken))
-                    {
-                        await _apiServices.DeletePrivateBloodResultAsync(res.Id, Settings.AccessToken);
-                    }
-                }
-            }
         }
 
         /// <summary>
@@ -1804,6 +1804,18 @@ namespace EldaNex.ViewModels
         /// </summary>
         private async Task UpdateUrineResults()
         {
+            // Delete removed urine results
+            foreach (var res in _deletedUrineResults)
+            {
+                var originalRes = _originalUrineResults.Find(x => x.Id == res.Id);
+                if (originalRes != null)
+                {
+                    if (await _apiServices.DeleteDocumentAsync("urineresults", res.FileName, Settings.AccessToken))
+                    {
+                        await _apiServices.DeletePrivateUrineResultAsync(res.Id, Settings.AccessToken);
+                    }
+                }
+            }
             // Create new entries and update existing entries
             foreach (var res in UrineResults)
             {
@@ -1840,18 +1852,6 @@ namespace EldaNex.ViewModels
                     }
                 }
             }
-            // Delete removed urine results
-            foreach (var res in _deletedUrineResults)
-            {
-                var originalRes = _originalUrineResults.Find(x => x.Id == res.Id);
-                if (originalRes != null)
-                {
-                    if (await _apiServices.DeleteDocumentAsync("urineresults", res.FileName, Settings.AccessToken))
-                    {
-                        await _apiServices.DeletePrivateUrineResultAsync(res.Id, Settings.AccessToken);
-                    }
-                }
-            }
         }
 
         /// <summary>
@@ -1859,6 +1859,18 @@ namespace EldaNex.ViewModels
         /// </summary>
         private async Task UpdateOtherResults()
         {
+            // Delete removed other results
+            foreach (var res in _deletedOtherResults)
+            {
+                var originalRes = _originalOtherResults.Find(x => x.Id == res.Id);
+                if (originalRes != null)
+                {
+                    if (await _apiServices.DeleteDocumentAsync("otherresults", res.FileName, Settings.AccessToken))
+                    {
+                        await _apiServices.DeletePrivateOtherResultAsync(res.Id, Settings.AccessToken);
+                    }
+                }
+            }
             // Create new entries and update existing entries
             foreach (var res in OtherResults)
             {
@@ -1895,18 +1907,6 @@ namespace EldaNex.ViewModels
                     }
                 }
             }
-            // Delete removed other results
-            foreach (var res in _deletedOtherResults)
-            {
-                var originalRes = _originalOtherResults.Find(x => x.Id == res.Id);
-                if (originalRes != null)
-                {
-                    if (await _apiServices.DeleteDocumentAsync("otherresults", res.FileName, Settings.AccessToken))
-                    {
-                        await _apiServices.DeletePrivateOtherResultAsync(res.Id, Settings.AccessToken);
-                    }
-                }
-            }
         }
 
         /// <summary>
@@ -1915,6 +1915,18 @@ namespace EldaNex.ViewModels
         /// </summary>
         private async Task UpdateOtherInformations()
         {
+            // Delete removed other informations
+            foreach (var res in _deletedOtherInformations)
+            {
+                var originalRes = _originalOtherInformations.Find(x => x.Id == res.Id);
+                if (originalRes != null)
+                {
+                    if (await _apiServices.DeleteDocumentAsync("otherinformations", res.FileName, Settings.AccessToken))
+                    {
+                        await _apiServices.DeletePrivateOtherInformationAsync(res.Id, Settings.AccessToken);
+                    }
+                }
+            }
             // Create new entries and update existing entries
             foreach (var info in OtherInformations)
             {
@@ -1948,18 +1960,6 @@ namespace EldaNex.ViewModels
                         {
                             await _apiServices.PostPrivateOtherInformationAsync(otherInfo, Settings.AccessToken);
                         }
-                    }
-                }
-            }
-            // Delete removed other informations
-            foreach (var res in _deletedOtherInformations)
-            {
-                var originalRes = _originalOtherInformations.Find(x => x.Id == res.Id);
-                if (originalRes != null)
-                {
-                    if (await _apiServices.DeleteDocumentAsync("otherinformations", res.FileName, Settings.AccessToken))
-                    {
-                        await _apiServices.DeletePrivateOtherInformationAsync(res.Id, Settings.AccessToken);
                     }
                 }
             }

@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
-using System.Net.Http;
 using System.Threading.Tasks;
 using EldaNex.Helpers;
 using EldaNex.Host;
 using EldaNex.Views;
-using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
 
@@ -17,12 +14,10 @@ namespace EldaNex.Tests
     {
         private const string Password = "Secret-123";
         private readonly ServiceFixture _service;
-        private readonly HttpClient _http = new HttpClient();
 
         public AccountTests(ServiceFixture service)
         {
             _service = service;
-            _http.BaseAddress = new Uri(service.Address);
         }
 
         [Fact]
@@ -33,11 +28,11 @@ namespace EldaNex.Tests
 
             await ServiceFixture.RegisterAsync(phone, email, Password);
 
-            var user = await GetAsync("api/LorsaniaUsers?email=" + email);
+            var user = await _service.Api().GetJsonAsync("api/LorsaniaUsers?email=" + email);
             Assert.Equal(email, (string)user["Email"]);
             var userId = (string)user["UserId"];
-            Assert.Equal(userId, (string)(await GetAsync("api/PublicLorsaniaUsers?userId=" + userId))["UserId"]);
-            Assert.Equal(userId, (string)(await GetAsync("api/PrivateLorsaniaUsers?userId=" + userId, await TokenAsync(email, Password)))["UserId"]);
+            Assert.Equal(userId, (string)(await _service.Api().GetJsonAsync("api/PublicLorsaniaUsers?userId=" + userId))["UserId"]);
+            Assert.Equal(userId, (string)(await _service.Api(await _service.TokenAsync(email, Password)).GetJsonAsync("api/PrivateLorsaniaUsers?userId=" + userId))["UserId"]);
             Assert.Contains("Mail to " + email, _service.Mail.ToString());
         }
 
@@ -58,8 +53,8 @@ namespace EldaNex.Tests
             alert.Answer(true);
             await phone.SettleAsync();
             Assert.IsType<RegisterView>(phone.CurrentPage);
-            Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync("api/LorsaniaUsers?email=" + email)).StatusCode);
-            Assert.Null(await TokenAsync(email, Password));
+            Assert.Equal(HttpStatusCode.NotFound, (await _service.Api().GetAsync("api/LorsaniaUsers?email=" + email)).StatusCode);
+            Assert.Null(await _service.TokenAsync(email, Password));
         }
 
         [Fact]
@@ -82,7 +77,7 @@ namespace EldaNex.Tests
             Assert.False(string.IsNullOrEmpty(Settings.AccessToken));
             Assert.True(Settings.AccessTokenExpirationDate > DateTime.UtcNow);
             Assert.Equal(email, Settings.Email);
-            Assert.Equal((string)(await GetAsync("api/LorsaniaUsers?email=" + email))["UserId"], Settings.UserId);
+            Assert.Equal((string)(await _service.Api().GetJsonAsync("api/LorsaniaUsers?email=" + email))["UserId"], Settings.UserId);
         }
 
         [Fact]
@@ -141,29 +136,6 @@ namespace EldaNex.Tests
 
             await phone.WaitForPageAsync<MainView>();
             Assert.Equal("", Settings.AccessToken);
-        }
-
-        private async Task<JObject> GetAsync(string path, string token = null)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, path);
-            if (token != null)
-            {
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            }
-            var response = await _http.SendAsync(request);
-            response.EnsureSuccessStatusCode();
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
-
-        private async Task<string> TokenAsync(string userName, string password)
-        {
-            var response = await _http.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["grant_type"] = "password",
-                ["username"] = userName,
-                ["password"] = password
-            }));
-            return response.IsSuccessStatusCode ? (string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"] : null;
         }
     }
 }

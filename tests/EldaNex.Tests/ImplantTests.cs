@@ -1,16 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using EldaNex.Host;
 using EldaNex.Views;
 using Lottie.Forms;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
 
@@ -20,14 +16,11 @@ namespace EldaNex.Tests
     public class ImplantTests
     {
         private const string Password = "Secret-123";
-        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions();
         private readonly ServiceFixture _fixture;
-        private readonly HttpClient _http = new HttpClient();
 
         public ImplantTests(ServiceFixture fixture)
         {
             _fixture = fixture;
-            _http.BaseAddress = new Uri(fixture.Address);
         }
 
         [Fact]
@@ -53,7 +46,7 @@ namespace EldaNex.Tests
 
             Assert.Equal(new[] { typeof(MainView), typeof(PublicSOSInfoView) },
                 await phone.Run(() => info.Navigation.NavigationStack.Select(p => p.GetType()).ToArray()));
-            var shown = Texts(phone);
+            var shown = ServiceFixture.Texts(phone);
             Assert.Contains("Ada Lovelace", shown);
             Assert.Contains("AB-", shown);
             Assert.Contains("Penicillin", shown);
@@ -106,7 +99,7 @@ namespace EldaNex.Tests
             await SendAsync(HttpMethod.Put, "api/LorsaniaUsers/" + user["Id"], user, await TokenAsync(email));
 
             await AccountSettingsAsync(phone);
-            var shown = Texts(phone);
+            var shown = ServiceFixture.Texts(phone);
             Assert.Contains("Ada Lovelace", shown);
             Assert.Contains(new DateTime(1990, 5, 17).ToShortDateString(), shown);
             Assert.Contains(email, shown);
@@ -149,7 +142,7 @@ namespace EldaNex.Tests
             var stored = await UserAsync(newEmail);
             Assert.Equal("Grace Hopper", (string)stored["Name"]);
             Assert.Equal("555-0100", (string)stored["PhoneNumber"]);
-            Assert.Equal("1906-12-09T00:00:00", (string)stored["DateOfBirth"]);
+            Assert.Equal(new DateTime(1906, 12, 9), (DateTime)stored["DateOfBirth"]);
             await LogOutAndInAsync(phone, newEmail, Password);
         }
 
@@ -184,13 +177,13 @@ namespace EldaNex.Tests
             await phone.WaitForPageAsync<AccountSettingsEditView>();
             await ScanAsync<EditImplantScanView>(phone, "Scan", free);
             await phone.WaitForPageAsync<AccountSettingsEditView>();
-            Assert.Contains(Hex(free), Texts(phone));
+            Assert.Contains(Hex(free), ServiceFixture.Texts(phone));
 
             phone.Tap("Save changes");
             await ExpectAlertAsync(phone, "Changes saved!");
             var stored = await UserAsync(email);
             Assert.Equal(Hex(free), (string)stored["ImplantId"]);
-            Assert.Null(stored["DateOfBirth"]); // the date picker was left alone
+            Assert.Equal(JTokenType.Null, stored["DateOfBirth"].Type); // the date picker was left alone
         }
 
         [Fact]
@@ -210,7 +203,7 @@ namespace EldaNex.Tests
                 }
                 phone.Tap("About");
                 await phone.WaitForPageAsync<AboutView>();
-                var shown = Texts(phone);
+                var shown = ServiceFixture.Texts(phone);
                 Assert.Contains("1.0.0", shown);
                 var platform = OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
                 Assert.Contains(platform + " " + Environment.OSVersion.Version, shown);
@@ -234,8 +227,6 @@ namespace EldaNex.Tests
         }
 
         private static string Hex(byte[] tag) => string.Join("-", tag.Select(b => b.ToString("X2")));
-
-        private static List<string> Texts(Phone phone) => phone.Screen().Select(c => c.Text).ToList();
 
         /// <summary>Opens a scan page with this button and touches the tag to the phone while the page listens.</summary>
         private static async Task ScanAsync<TScanPage>(Phone phone, string button, byte[] tag) where TScanPage : Page
@@ -335,31 +326,13 @@ namespace EldaNex.Tests
             await phone.WaitForPageAsync<UserHomeView>();
         }
 
-        private async Task<string> TokenAsync(string email)
-        {
-            var response = await _http.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                ["grant_type"] = "password",
-                ["username"] = email,
-                ["password"] = Password
-            }));
-            response.EnsureSuccessStatusCode();
-            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("access_token").GetString();
-        }
+        private Task<string> TokenAsync(string email) => _fixture.TokenAsync(email, Password);
 
-        private async Task<JsonObject> GetAsync(string path) => (JsonObject)JsonNode.Parse(await _http.GetStringAsync(path));
+        private Task<JToken> GetAsync(string path) => _fixture.Api().GetJsonAsync(path);
 
-        private Task<JsonObject> UserAsync(string email) => GetAsync("api/LorsaniaUsers?email=" + Uri.EscapeDataString(email));
+        private Task<JToken> UserAsync(string email) => GetAsync("api/LorsaniaUsers?email=" + Uri.EscapeDataString(email));
 
-        private async Task SendAsync(HttpMethod method, string path, object body, string token = null)
-        {
-            using var request = new HttpRequestMessage(method, path) { Content = JsonContent.Create(body, body.GetType(), options: Json) };
-            if (token != null)
-            {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            }
-            (await _http.SendAsync(request)).EnsureSuccessStatusCode();
-        }
+        private Task SendAsync(HttpMethod method, string path, object body, string token = null) => _fixture.Api(token).SendJsonAsync(method, path, body);
 
         /// <summary>Another account, made over HTTP, whose user has this implant.</summary>
         private async Task UserWithImplantAsync(string implantId)

@@ -4,12 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using EldaNex.Host;
 using EldaNex.Views;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UglyToad.PdfPig;
 using Xamarin.Forms;
@@ -24,13 +21,12 @@ namespace EldaNex.Tests
         // The enums as the service's JSON has them: BloodType ZERO_NEG, AB_NEG, NO_ANSWER; Gender Female, Trasgender.
         private const int ZeroNeg = 6, AbNeg = 7, NoAnswer = 8, Female = 1, Trasgender = 2;
         private readonly ServiceFixture _fixture;
-        private readonly HttpClient _api;
+        private HttpClient _api;
         private string _userId;
 
         public InfoTests(ServiceFixture fixture)
         {
             _fixture = fixture;
-            _api = new HttpClient { BaseAddress = new Uri(fixture.Address) };
         }
 
         [Fact]
@@ -76,7 +72,7 @@ namespace EldaNex.Tests
             Assert.Equal(new DateTime(1980, 5, 17), ((DateTime)stored["DateOfBirth"]).Date);
             Assert.Equal(new[] { "Hepatitis B", "Yellow fever" }, await ListAsync("PublicVaccinations", v => v["Vaccination"]));
             AssertShows(phone, "Ann Example", "AB-", "Transgender", "Hepatitis B", "Yellow fever");
-            Assert.DoesNotContain("Tetanus", Texts(phone));
+            Assert.DoesNotContain("Tetanus", ServiceFixture.Texts(phone));
         }
 
         [Fact]
@@ -162,7 +158,7 @@ namespace EldaNex.Tests
             Assert.Equal(File.ReadAllBytes(blood), await _api.GetByteArrayAsync("api/Documents/bloodresults/blood.txt"));
             Assert.Equal(HttpStatusCode.NotFound, (await _api.GetAsync("api/Documents/medicalrecords/old-record.pdf")).StatusCode);
             AssertShows(phone, "Beta Care", "Typhoid", "Ibuprofen", "scan.2024.pdf", "blood.txt");
-            Assert.DoesNotContain("old-record.pdf", Texts(phone));
+            Assert.DoesNotContain("old-record.pdf", ServiceFixture.Texts(phone));
 
             phone.Tap("scan.2024.pdf");
             Assert.Equal(File.ReadAllBytes(record), File.ReadAllBytes(await SavedAsync(phone, "scan.2024.pdf")));
@@ -208,9 +204,7 @@ namespace EldaNex.Tests
         {
             var email = ServiceFixture.NewEmail("info");
             var phone = await _fixture.SignedInAsync(email, Password);
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = email, ["password"] = Password });
-            var token = JObject.Parse(await (await _api.PostAsync("token", form)).Content.ReadAsStringAsync())["access_token"];
-            _api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token);
+            _api = _fixture.Api(await _fixture.TokenAsync(email, Password));
             _userId = (string)(await GetAsync("api/LorsaniaUsers?email=" + Uri.EscapeDataString(email)))["UserId"];
             return phone;
         }
@@ -237,13 +231,9 @@ namespace EldaNex.Tests
             await SendAsync(HttpMethod.Post, "api/PrivateMedicalRecords", new { FileName = "old-record.pdf", Date = new DateTime(2020, 6, 7) });
         }
 
-        private async Task SendAsync(HttpMethod method, string path, object body)
-        {
-            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            (await _api.SendAsync(new HttpRequestMessage(method, path) { Content = content })).EnsureSuccessStatusCode();
-        }
+        private Task SendAsync(HttpMethod method, string path, object body) => _api.SendJsonAsync(method, path, body);
 
-        private async Task<JToken> GetAsync(string path) => JToken.Parse(await _api.GetStringAsync(path));
+        private Task<JToken> GetAsync(string path) => _api.GetJsonAsync(path);
 
         /// <summary>One text per record of the user's table, in the order stored.</summary>
         private async Task<List<string>> ListAsync(string table, Func<JToken, object> text) =>
@@ -264,10 +254,7 @@ namespace EldaNex.Tests
             await phone.WaitForPageAsync<TEdit>();
         }
 
-        /// <summary>The texts the screen shows (labels, links, entries).</summary>
-        private static List<string> Texts(Phone phone) => phone.Screen().Select(c => c.Text).ToList();
-
-        private static void AssertShows(Phone phone, params string[] texts) => Assert.All(texts, t => Assert.Contains(t, Texts(phone)));
+        private static void AssertShows(Phone phone, params string[] texts) => Assert.All(texts, t => Assert.Contains(t, ServiceFixture.Texts(phone)));
 
         private static string Day(JToken date) => ((DateTime)date).ToString("yyyy-MM-dd");
 

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using EldaNex.ApiServer;
@@ -10,6 +13,8 @@ using EldaNex.Services;
 using EldaNex.Views;
 using Lottie.Forms;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,6 +58,32 @@ namespace EldaNex.Tests
             using var client = new HttpClient();
             (await client.GetAsync(match.Groups[1].Value)).EnsureSuccessStatusCode();
         }
+
+        /// <summary>A client of the web service, sending this bearer token when one is given.</summary>
+        public HttpClient Api(string token = null)
+        {
+            var client = new HttpClient { BaseAddress = new Uri(Address) };
+            if (token != null)
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            }
+            return client;
+        }
+
+        /// <summary>The service's token for this account, or null when it refuses one.</summary>
+        public async Task<string> TokenAsync(string email, string password)
+        {
+            var response = await Api().PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password",
+                ["username"] = email,
+                ["password"] = password
+            }));
+            return response.IsSuccessStatusCode ? (string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"] : null;
+        }
+
+        /// <summary>The texts the screen shows (labels, links, entries).</summary>
+        public static List<string> Texts(Phone phone) => phone.Screen().Select(c => c.Text).ToList();
 
         /// <summary>Starts the app and waits for the launch screen to hand over to MainView.</summary>
         public static async Task<Phone> StartAsync()
@@ -109,5 +140,17 @@ namespace EldaNex.Tests
         }
 
         public static string NewEmail(string name) => name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.org";
+    }
+
+    /// <summary>The web service's JSON, in the app's own form (Newtonsoft).</summary>
+    public static class ApiJson
+    {
+        public static async Task<JToken> GetJsonAsync(this HttpClient api, string path) => JToken.Parse(await api.GetStringAsync(path));
+
+        public static async Task SendJsonAsync(this HttpClient api, HttpMethod method, string path, object body)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            (await api.SendAsync(new HttpRequestMessage(method, path) { Content = content })).EnsureSuccessStatusCode();
+        }
     }
 }

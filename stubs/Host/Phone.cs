@@ -277,13 +277,7 @@ namespace EldaNex.Host
         /// <summary>Types the text into the entry or editor with this caption (replacing its text).</summary>
         public void Enter(string caption, string text) => RunOnUi(() =>
         {
-            var controls = ReadForTouch();
-            var control = Find(controls, c => c.IsTypable, c => c.Caption, caption);
-            if (control == null)
-            {
-                throw NotOnScreen($"No entry captioned \"{caption}\"", controls);
-            }
-            ScreenReader.Type(control, text);
+            ScreenReader.Type(Captioned(c => c.IsTypable, caption, "entry"), text);
         });
 
         /// <summary>Types the text into an entry or editor from <see cref="Screen"/>.</summary>
@@ -296,13 +290,7 @@ namespace EldaNex.Host
         /// <summary>Chooses the item with this text in the picker with this caption.</summary>
         public void Choose(string caption, string choice) => RunOnUi(() =>
         {
-            var controls = ReadForTouch();
-            var control = Find(controls, c => c.Kind == "picker", c => c.Caption, caption);
-            if (control == null)
-            {
-                throw NotOnScreen($"No picker captioned \"{caption}\"", controls);
-            }
-            ScreenReader.Choose(control, choice);
+            ScreenReader.Choose(Captioned(c => c.Kind == "picker", caption, "picker"), choice);
         });
 
         /// <summary>Chooses the item with this text in a picker from <see cref="Screen"/>.</summary>
@@ -315,13 +303,7 @@ namespace EldaNex.Host
         /// <summary>Sets the date of the date picker with this caption.</summary>
         public void SetDate(string caption, DateTime date) => RunOnUi(() =>
         {
-            var controls = ReadForTouch();
-            var control = Find(controls, c => c.Kind == "date", c => c.Caption, caption);
-            if (control == null)
-            {
-                throw NotOnScreen($"No date captioned \"{caption}\"", controls);
-            }
-            ScreenReader.SetDate(control, date);
+            ScreenReader.SetDate(Captioned(c => c.Kind == "date", caption, "date"), date);
         });
 
         /// <summary>Sets the date of a date picker from <see cref="Screen"/>.</summary>
@@ -716,6 +698,13 @@ namespace EldaNex.Host
                 }
             }
             return null;
+        }
+
+        /// <summary>The control of this kind with this caption on the screen; throws with the screen listing if none.</summary>
+        private Control Captioned(Func<Control, bool> kind, string caption, string what)
+        {
+            var controls = ReadForTouch();
+            return Find(controls, kind, c => c.Caption, caption) ?? throw NotOnScreen($"No {what} captioned \"{caption}\"", controls);
         }
 
         private Exception NotOnScreen(string what, IReadOnlyList<Control> controls)

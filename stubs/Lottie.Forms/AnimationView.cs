@@ -1,7 +1,7 @@
 // Stand-in for the Lottie.Forms package (Com.Airbnb.Xamarin.Forms.Lottie), which is not served
 // here and whose renderer needs a phone. It draws nothing: Play runs a timer for the playback
 // time, then runs PlaybackFinishedCommand (or starts again when Loop is set); AutoPlay plays once
-// the page showing the view appears.
+// the page showing the view appears, and playback stops when that page disappears.
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -65,6 +65,7 @@ namespace Lottie.Forms
 
         public void Play()
         {
+            FindPage();
             var playback = ++_playback;
             IsPlaying = true;
             Device.StartTimer(PlaybackTime, () =>
@@ -92,20 +93,38 @@ namespace Lottie.Forms
         protected override void OnParentSet()
         {
             base.OnParentSet();
+            FindPage();
+        }
+
+        /// <summary>Follows the page that shows the view; a view inside a layout finds it only
+        /// once the layout has a parent, so playing looks again.</summary>
+        private void FindPage()
+        {
+            Element element = Parent;
+            while (element != null && !(element is Page))
+            {
+                element = element.Parent;
+            }
+            if (element == _page)
+            {
+                return;
+            }
             if (_page != null)
             {
                 _page.Appearing -= OnPageAppearing;
+                _page.Disappearing -= OnPageDisappearing;
             }
-            _page = null;
-            for (Element element = Parent; element != null; element = element.Parent)
+            _page = (Page)element;
+            if (_page != null)
             {
-                if (element is Page page)
-                {
-                    _page = page;
-                    _page.Appearing += OnPageAppearing;
-                    break;
-                }
+                _page.Appearing += OnPageAppearing;
+                _page.Disappearing += OnPageDisappearing;
             }
+        }
+
+        private void OnPageDisappearing(object sender, EventArgs e)
+        {
+            Pause();
         }
 
         private void OnPageAppearing(object sender, EventArgs e)

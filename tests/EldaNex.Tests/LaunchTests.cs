@@ -26,7 +26,7 @@ namespace EldaNex.Tests
         public async Task TappingTheLaunchAnimationSkipsIt()
         {
             var playbackTime = AnimationView.PlaybackTime;
-            AnimationView.PlaybackTime = System.TimeSpan.FromMinutes(5);
+            AnimationView.PlaybackTime = System.TimeSpan.FromSeconds(2);
             try
             {
                 using var phone = Phone.Start();
@@ -34,8 +34,12 @@ namespace EldaNex.Tests
                 Assert.IsType<LauncherView>(phone.CurrentPage);
 
                 phone.Tap("LorsaniaAnimationLaunch.json");
+                var main = await phone.WaitForPageAsync<MainView>();
 
-                await phone.WaitForPageAsync<MainView>();
+                // The skipped animation stops with its page, so its end replaces nothing.
+                await Task.Delay(AnimationView.PlaybackTime * 2);
+                await phone.SettleAsync();
+                Assert.Same(main, phone.CurrentPage);
             }
             finally
             {

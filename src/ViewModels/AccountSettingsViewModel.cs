@@ -289,11 +289,18 @@ namespace EldaNex.ViewModels
                         if (_updateEmail)
                         {
                             var resultEmail = await _apiServices.ChangeEmailAsync(email, Settings.AccessToken);
-                            // If the email change is rejected, the profile is still saved with the
-                            // old email and no error is shown for that part.
+                            // If the email change is rejected, nothing is saved and the form keeps
+                            // the edits.
                             if (resultEmail)
                             {
                                 lorsaniaUserModified.Email = email;
+                            }
+                            else
+                            {
+                                await _page.DisplayAlert("Error", "We could not change your email. Please, check it and try again later.", "Ok");
+                                IsBusy = false;
+                                IsActivityIndicatorRunning = false;
+                                return;
                             }
                         }
                         var result = await _apiServices.PutLorsaniaUserAsync(lorsaniaUserModified, Settings.AccessToken);
@@ -304,8 +311,9 @@ namespace EldaNex.ViewModels
                             IsActivityIndicatorRunning = false;
                             return;
                         }
-                        // Keeps the stored login email and implant ID in step with what the server
-                        // accepted.
+                        // Keeps the loaded user, the stored login email and implant ID in step
+                        // with what the server accepted.
+                        _lorsaniaUser = lorsaniaUserModified;
                         Settings.Email = lorsaniaUserModified.Email;
                         Settings.ImplantId = ImplantId;
                     }

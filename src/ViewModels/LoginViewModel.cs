@@ -83,9 +83,9 @@ namespace EldaNex.ViewModels
                         IsBusy = false;
                         return;
                     }
-                    // When a user was passed in from the implant scan, the email lookup is
-                    // skipped.
-                    if(_lorsaniaUser == null)
+                    // When a user was passed in from the implant scan, no email is entered and the
+                    // lookup is skipped. An entered email is looked up on every try.
+                    if(_lorsaniaUser == null || Email != null)
                     {
                         if (String.IsNullOrWhiteSpace(Email))
                         {

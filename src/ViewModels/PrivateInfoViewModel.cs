@@ -1192,17 +1192,23 @@ namespace EldaNex.ViewModels
                         }
                     }
 
-                    // The eight lists are saved one after another in this order. The individual
-                    // service results are not collected here, and the success alert follows once
-                    // all eight calls have returned.
-                    await UpdateVaccinations();
-                    await UpdateMedications();
-                    await UpdateMedicalRecords();
-                    await UpdateMedicalScans();
-                    await UpdateBloodResults();
-                    await UpdateUrineResults();
-                    await UpdateOtherResults();
-                    await UpdateOtherInformations();
+                    // The eight lists are saved one after another in this order. An item that
+                    // could not be saved keeps the page open once all eight have been tried.
+                    var listsSaved = await UpdateVaccinations();
+                    listsSaved &= await UpdateMedications();
+                    listsSaved &= await UpdateMedicalRecords();
+                    listsSaved &= await UpdateMedicalScans();
+                    listsSaved &= await UpdateBloodResults();
+                    listsSaved &= await UpdateUrineResults();
+                    listsSaved &= await UpdateOtherResults();
+                    listsSaved &= await UpdateOtherInformations();
+                    if (!listsSaved)
+                    {
+                        await _page.DisplayAlert("Error", "We could not save your changes. Please, try again later.", "Ok");
+                        IsBusy = false;
+                        IsActivityIndicatorRunning = false;
+                        return;
+                    }
 
                     await _page.DisplayAlert("Changes saved!", "Your changes have been saved", "Ok");
                     IsBusy = false;
@@ -1530,10 +1536,11 @@ namespace EldaNex.ViewModels
 
         /// <summary>
         /// Posts new vaccinations, puts changed ones, and deletes removed ones that exist on the
-        /// server.
+        /// server. Returns false when a put or post failed.
         /// </summary>
-        private async Task UpdateVaccinations()
+        private async Task<bool> UpdateVaccinations()
         {
+            var saved = true;
             // Create new entries and update existing entries
             foreach (var vacBindable in Vaccinations)
             {
@@ -1558,12 +1565,12 @@ namespace EldaNex.ViewModels
                             originalVac.ExpirationDate.Month != vac.ExpirationDate.Month ||
                             originalVac.ExpirationDate.Year != vac.ExpirationDate.Year)
                         {
-                            await _apiServices.PutPrivateVaccinationAsync(vac, Settings.AccessToken);
+                            saved &= await _apiServices.PutPrivateVaccinationAsync(vac, Settings.AccessToken);
                         }
                     }
                     else
                     {
-                        await _apiServices.PostPrivateVaccinationAsync(vac, Settings.AccessToken);
+                        saved &= await _apiServices.PostPrivateVaccinationAsync(vac, Settings.AccessToken);
                     }
                 }
             }
@@ -1579,14 +1586,17 @@ namespace EldaNex.ViewModels
                     await _apiServices.DeletePrivateVaccinationAsync(vacBindable.Id, Settings.AccessToken);
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same pattern as vaccinations. A row is only sent when both Medication and Dosage are
         /// non-blank.
         /// </summary>
-        private async Task UpdateMedications()
+        private async Task<bool> UpdateMedications()
         {
+            var saved = true;
             // Create new entries and update existing entries
             foreach (var med in Medications)
             {
@@ -1600,12 +1610,12 @@ namespace EldaNex.ViewModels
                         {
                             // The bound object itself is sent, carrying its Id and UserId from the
                             // load.
-                            await _apiServices.PutPrivateMedicationAsync(med, Settings.AccessToken);
+                            saved &= await _apiServices.PutPrivateMedicationAsync(med, Settings.AccessToken);
                         }
                     }
                     else
                     {
-                        await _apiServices.PostPrivateMedicationAsync(med, Settings.AccessToken);
+                        saved &= await _apiServices.PostPrivateMedicationAsync(med, Settings.AccessToken);
                     }
                 }
             }
@@ -1619,14 +1629,18 @@ namespace EldaNex.ViewModels
                     await _apiServices.DeletePrivateMedicationAsync(med.Id, Settings.AccessToken);
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Existing records whose date changed have their file downloaded and re-uploaded before
         /// the put. New records upload the picked bytes and are only posted if the upload succeeds.
+        /// Returns false when an upload, put or post failed.
         /// </summary>
-        private async Task UpdateMedicalRecords()
+        private async Task<bool> UpdateMedicalRecords()
         {
+            var saved = true;
             // Delete removed medical records first, so that a new record of the same name keeps its file
             foreach (var rec in _deletedMedicalRecords)
             {
@@ -1670,7 +1684,11 @@ namespace EldaNex.ViewModels
                             rec.DocumentData = docData;
                             if (await _apiServices.UploadDocumentAsync(rec.DocumentData, rec.FileName, "medicalrecords", Settings.AccessToken))
                             {
-                                await _apiServices.PutPrivateMedicalRecordAsync(medicalRecord, Settings.AccessToken);
+                                saved &= await _apiServices.PutPrivateMedicalRecordAsync(medicalRecord, Settings.AccessToken);
+                            }
+                            else
+                            {
+                                saved = false;
                             }
                         }
                     }
@@ -1678,18 +1696,25 @@ namespace EldaNex.ViewModels
                     {
                         if (await _apiServices.UploadDocumentAsync(rec.DocumentData, rec.FileName, "medicalrecords", Settings.AccessToken))
                         {
-                            await _apiServices.PostPrivateMedicalRecordAsync(medicalRecord, Settings.AccessToken);
+                            saved &= await _apiServices.PostPrivateMedicalRecordAsync(medicalRecord, Settings.AccessToken);
+                        }
+                        else
+                        {
+                            saved = false;
                         }
                     }
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same flow as UpdateMedicalRecords, using the "medicalscans" folder.
         /// </summary>
-        private async Task UpdateMedicalScans()
+        private async Task<bool> UpdateMedicalScans()
         {
+            var saved = true;
             // Delete removed medical scans
             foreach (var sc in _deletedMedicalScans)
             {
@@ -1725,7 +1750,11 @@ namespace EldaNex.ViewModels
                             sc.DocumentData = docData;
                             if (await _apiServices.UploadDocumentAsync(sc.DocumentData, sc.FileName, "medicalscans", Settings.AccessToken))
                             {
-                                await _apiServices.PutPrivateMedicalScanAsync(medicalScan, Settings.AccessToken);
+                                saved &= await _apiServices.PutPrivateMedicalScanAsync(medicalScan, Settings.AccessToken);
+                            }
+                            else
+                            {
+                                saved = false;
                             }
                         }
                     }
@@ -1733,19 +1762,26 @@ namespace EldaNex.ViewModels
                     {
                         if (await _apiServices.UploadDocumentAsync(sc.DocumentData, sc.FileName, "medicalscans", Settings.AccessToken))
                         {
-                            await _apiServices.PostPrivateMedicalScanAsync(medicalScan, Settings.AccessToken);
+                            saved &= await _apiServices.PostPrivateMedicalScanAsync(medicalScan, Settings.AccessToken);
+                        }
+                        else
+                        {
+                            saved = false;
                         }
                     }
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same flow as medical records with folder "bloodresults". Here the document is downloaded
         /// for every existing entry, even when its date is unchanged.
         /// </summary>
-        private async Task UpdateBloodResults()
+        private async Task<bool> UpdateBloodResults()
         {
+            var saved = true;
             // Delete removed blood results
             foreach (var res in _deletedBloodResults)
             {
@@ -1783,7 +1819,11 @@ namespace EldaNex.ViewModels
                         {
                             if (await _apiServices.UploadDocumentAsync(res.DocumentData, res.FileName, "bloodresults", Settings.AccessToken))
                             {
-                                await _apiServices.PutPrivateBloodResultAsync(testResult, Settings.AccessToken);
+                                saved &= await _apiServices.PutPrivateBloodResultAsync(testResult, Settings.AccessToken);
+                            }
+                            else
+                            {
+                                saved = false;
                             }
                         }
                     }
@@ -1791,19 +1831,26 @@ namespace EldaNex.ViewModels
                     {
                         if (await _apiServices.UploadDocumentAsync(res.DocumentData, res.FileName, "bloodresults", Settings.AccessToken))
                         {
-                            await _apiServices.PostPrivateBloodResultAsync(testResult, Settings.AccessToken);
+                            saved &= await _apiServices.PostPrivateBloodResultAsync(testResult, Settings.AccessToken);
+                        }
+                        else
+                        {
+                            saved = false;
                         }
                     }
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same flow as UpdateBloodResults with folder "urineresults", including the download for
         /// every existing entry.
         /// </summary>
-        private async Task UpdateUrineResults()
+        private async Task<bool> UpdateUrineResults()
         {
+            var saved = true;
             // Delete removed urine results
             foreach (var res in _deletedUrineResults)
             {
@@ -1839,7 +1886,11 @@ namespace EldaNex.ViewModels
                         {
                             if (await _apiServices.UploadDocumentAsync(res.DocumentData, res.FileName, "urineresults", Settings.AccessToken))
                             {
-                                await _apiServices.PutPrivateUrineResultAsync(testResult, Settings.AccessToken);
+                                saved &= await _apiServices.PutPrivateUrineResultAsync(testResult, Settings.AccessToken);
+                            }
+                            else
+                            {
+                                saved = false;
                             }
                         }
                     }
@@ -1847,18 +1898,25 @@ namespace EldaNex.ViewModels
                     {
                         if (await _apiServices.UploadDocumentAsync(res.DocumentData, res.FileName, "urineresults", Settings.AccessToken))
                         {
-                            await _apiServices.PostPrivateUrineResultAsync(testResult, Settings.AccessToken);
+                            saved &= await _apiServices.PostPrivateUrineResultAsync(testResult, Settings.AccessToken);
+                        }
+                        else
+                        {
+                            saved = false;
                         }
                     }
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same flow as UpdateBloodResults with folder "otherresults".
         /// </summary>
-        private async Task UpdateOtherResults()
+        private async Task<bool> UpdateOtherResults()
         {
+            var saved = true;
             // Delete removed other results
             foreach (var res in _deletedOtherResults)
             {
@@ -1894,7 +1952,11 @@ namespace EldaNex.ViewModels
                         {
                             if (await _apiServices.UploadDocumentAsync(res.DocumentData, res.FileName, "otherresults", Settings.AccessToken))
                             {
-                                await _apiServices.PutPrivateOtherResultAsync(testResult, Settings.AccessToken);
+                                saved &= await _apiServices.PutPrivateOtherResultAsync(testResult, Settings.AccessToken);
+                            }
+                            else
+                            {
+                                saved = false;
                             }
                         }
                     }
@@ -1902,19 +1964,26 @@ namespace EldaNex.ViewModels
                     {
                         if (await _apiServices.UploadDocumentAsync(res.DocumentData, res.FileName, "otherresults", Settings.AccessToken))
                         {
-                            await _apiServices.PostPrivateOtherResultAsync(testResult, Settings.AccessToken);
+                            saved &= await _apiServices.PostPrivateOtherResultAsync(testResult, Settings.AccessToken);
+                        }
+                        else
+                        {
+                            saved = false;
                         }
                     }
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same flow as UpdateBloodResults with folder "otherinformations". The folder name must
         /// match the one LoadDocumentCommand falls back to.
         /// </summary>
-        private async Task UpdateOtherInformations()
+        private async Task<bool> UpdateOtherInformations()
         {
+            var saved = true;
             // Delete removed other informations
             foreach (var res in _deletedOtherInformations)
             {
@@ -1950,7 +2019,11 @@ namespace EldaNex.ViewModels
                         {
                             if (await _apiServices.UploadDocumentAsync(info.DocumentData, info.FileName, "otherinformations", Settings.AccessToken))
                             {
-                                await _apiServices.PutPrivateOtherInformationAsync(otherInfo, Settings.AccessToken);
+                                saved &= await _apiServices.PutPrivateOtherInformationAsync(otherInfo, Settings.AccessToken);
+                            }
+                            else
+                            {
+                                saved = false;
                             }
                         }
                     }
@@ -1958,11 +2031,17 @@ namespace EldaNex.ViewModels
                     {
                         if (await _apiServices.UploadDocumentAsync(info.DocumentData, info.FileName, "otherinformations", Settings.AccessToken))
                         {
-                            await _apiServices.PostPrivateOtherInformationAsync(otherInfo, Settings.AccessToken);
+                            saved &= await _apiServices.PostPrivateOtherInformationAsync(otherInfo, Settings.AccessToken);
+                        }
+                        else
+                        {
+                            saved = false;
                         }
                     }
                 }
             }
+
+            return saved;
         }
 
         /// <summary>

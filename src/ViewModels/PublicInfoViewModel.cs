@@ -846,11 +846,21 @@ namespace EldaNex.ViewModels
                     }
 
                     // Lists are synced after the user record and only when that step succeeded or
-                    // was skipped; their own call results are not checked, and success is shown
-                    // regardless.
-                    await UpdateVaccinations();
-                    await UpdateAllergies();
-                    await UpdateMedications();
+                    // was skipped. An item that could not be saved keeps the page open.
+                    var listsSaved = await UpdateVaccinations();
+                    listsSaved &= await UpdateAllergies();
+                    listsSaved &= await UpdateMedications();
+
+                    if (!listsSaved)
+                    {
+                        await _page.DisplayAlert("Error",
+                            "We could not save your changes. Please, try again later.",
+                            "Ok");
+
+                        IsBusy = false;
+                        IsActivityIndicatorRunning = false;
+                        return;
+                    }
 
                     await _page.DisplayAlert("Changes saved!",
                        "Your changes have been saved",
@@ -1244,9 +1254,11 @@ namespace EldaNex.ViewModels
         /// <summary>
         /// Compares the edited list with the copy taken on load: blank entries are skipped, entries
         /// with a known Id are sent only if their text changed, and unknown Ids are posted as new.
+        /// Returns false when a put or post failed.
         /// </summary>
-        private async Task UpdateVaccinations()
+        private async Task<bool> UpdateVaccinations()
         {
+            var saved = true;
             foreach (var vaccination in Vaccinations)
             {
                 if (!string.IsNullOrWhiteSpace(vaccination.Vaccination))
@@ -1258,13 +1270,13 @@ namespace EldaNex.ViewModels
                     {
                         if (originalVaccination.Vaccination != vaccination.Vaccination)
                         {
-                            await _apiServices.PutPublicVaccinationAsync(
+                            saved &= await _apiServices.PutPublicVaccinationAsync(
                                 vaccination, Settings.AccessToken);
                         }
                     }
                     else
                     {
-                        await _apiServices.PostPublicVaccinationAsync(
+                        saved &= await _apiServices.PostPublicVaccinationAsync(
                                 vaccination, Settings.AccessToken);
                     }
                 }
@@ -1283,14 +1295,17 @@ namespace EldaNex.ViewModels
                                 vaccination.Id, Settings.AccessToken);
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same sync rules as UpdateVaccinations: skip blank, put changed, post new, delete only
         /// loaded Ids.
         /// </summary>
-        private async Task UpdateAllergies()
+        private async Task<bool> UpdateAllergies()
         {
+            var saved = true;
             foreach (var allergy in Allergies)
             {
                 if (!string.IsNullOrWhiteSpace(allergy.Allergy))
@@ -1302,13 +1317,13 @@ namespace EldaNex.ViewModels
                     {
                         if (originalAllergy.Allergy != allergy.Allergy)
                         {
-                            await _apiServices.PutPublicAllergyAsync(
+                            saved &= await _apiServices.PutPublicAllergyAsync(
                                 allergy, Settings.AccessToken);
                         }
                     }
                     else
                     {
-                        await _apiServices.PostPublicAllergyAsync(
+                        saved &= await _apiServices.PostPublicAllergyAsync(
                                 allergy, Settings.AccessToken);
                     }
                 }
@@ -1325,14 +1340,17 @@ namespace EldaNex.ViewModels
                                 allergy.Id, Settings.AccessToken);
                 }
             }
+
+            return saved;
         }
 
         /// <summary>
         /// Same sync rules as UpdateVaccinations: skip blank, put changed, post new, delete only
         /// loaded Ids.
         /// </summary>
-        private async Task UpdateMedications()
+        private async Task<bool> UpdateMedications()
         {
+            var saved = true;
             foreach (var medication in Medications)
             {
                 if (!string.IsNullOrWhiteSpace(medication.Medication))
@@ -1344,13 +1362,13 @@ namespace EldaNex.ViewModels
                     {
                         if (originalMedication.Medication != medication.Medication)
                         {
-                            await _apiServices.PutPublicMedicationAsync(
+                            saved &= await _apiServices.PutPublicMedicationAsync(
                                 medication, Settings.AccessToken);
                         }
                     }
                     else
                     {
-                        await _apiServices.PostPublicMedicationAsync(
+                        saved &= await _apiServices.PostPublicMedicationAsync(
                                 medication, Settings.AccessToken);
                     }
                 }
@@ -1367,6 +1385,8 @@ namespace EldaNex.ViewModels
                                 medication.Id, Settings.AccessToken);
                 }
             }
+
+            return saved;
         }
 
         /// <summary>

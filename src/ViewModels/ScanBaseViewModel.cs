@@ -32,9 +32,7 @@ namespace EldaNex.ViewModels
             set
             {
                 _isListening = value;
-                // The change notice is raised as "IsScanning", not "IsListening", so bindings to
-                // IsListening do not update.
-                OnPropertyChanged("IsScanning");
+                OnPropertyChanged("IsListening");
             }
         }
 
@@ -132,6 +130,7 @@ namespace EldaNex.ViewModels
         void OnPageDisappearing(object sender, EventArgs args)
         {
             CrossNFC.Current.OnMessageReceived -= OnMessageReceived;
+            CrossNFC.Current.OniOSReadingSessionCancelled -= OniOSReadingSessionCancelled;
             if (IsListening)
             {
                 StopListening();

@@ -84,9 +84,14 @@ namespace EldaNex.Tests
         public async Task LoggingInRefusesAWrongOrMissingPassword()
         {
             var email = ServiceFixture.NewEmail("dan");
+            var other = ServiceFixture.NewEmail("dora");
             using var phone = await ServiceFixture.StartAsync();
+            await ServiceFixture.RegisterAsync(phone, other, Password);
+            phone.Back();
+            await phone.WaitForPageAsync<MainView>();
             await ServiceFixture.RegisterAsync(phone, email, Password);
             await _service.ConfirmAsync(email);
+            await _service.ConfirmAsync(other);
             Settings.AccessToken = "earlier";
 
             await ServiceFixture.LoginAsync(phone, email, "");
@@ -103,6 +108,13 @@ namespace EldaNex.Tests
             await phone.SettleAsync();
             Assert.Equal("", Settings.AccessToken);
             Assert.IsType<NormalLoginView>(phone.CurrentPage);
+
+            // Another account's email, typed after the refusal, is the one that logs in.
+            phone.Enter("Email:", other);
+            phone.Enter("Password:", Password);
+            phone.Tap("Login");
+            await phone.WaitForPageAsync<UserHomeView>();
+            Assert.Equal(other, Settings.Email);
         }
 
         [Fact]

@@ -129,12 +129,18 @@ namespace EldaNex.Tests
         {
             var email = ServiceFixture.NewEmail("edit");
             var newEmail = ServiceFixture.NewEmail("edited");
+            var taken = ServiceFixture.NewEmail("taken");
+            await SendAsync(HttpMethod.Post, "api/Account/Register", new { Email = taken, Password, ConfirmPassword = Password });
             using var phone = await _fixture.SignedInAsync(email, Password);
             await EditAccountAsync(phone);
 
             phone.Enter("Name:", "Grace Hopper");
             phone.Enter("Phone Number:", "555-0100");
             phone.SetDate("Date of Birth:", new DateTime(1906, 12, 9));
+            phone.Enter("Email:", taken);
+            phone.Tap("Save changes");
+            await ExpectAlertAsync(phone, "Error");
+            Assert.Equal(JTokenType.Null, (await UserAsync(email))["Name"].Type);
             phone.Enter("Email:", newEmail);
             phone.Tap("Save changes");
             await ExpectAlertAsync(phone, "Changes saved!");

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using EldaNex.Helpers;
 using EldaNex.Host;
 using EldaNex.Views;
 using Newtonsoft.Json.Linq;
@@ -95,6 +96,24 @@ namespace EldaNex.Tests
 
             await phone.WaitForPageAsync<PublicInfoView>();
             Assert.Equal(NoAnswer, (int)(await GetAsync("api/PublicLorsaniaUsers?userId=" + _userId))["BloodType"]);
+        }
+
+        [Fact]
+        public async Task PublicEditThatTheServiceRefusesStaysOpenAndIsSavedWhenTriedAgain()
+        {
+            using var phone = await SignInAsync();
+            await EditAsync<PublicInfoEditView>(phone, "PublicEvteRexButton.png");
+            phone.Tap("Health");
+            phone.Tap("Add vaccination");
+            phone.Enter((await InAsync(phone, "vaccinationsLayout", "entry"))[0], "Rabies");
+            phone.Tap("Other");
+
+            await FinishRefusedAsync<PublicInfoEditView>(phone);
+            phone.Tap("Finish");
+            await AnswerAsync(phone, "Changes saved!");
+
+            await phone.WaitForPageAsync<PublicInfoView>();
+            Assert.Equal(new[] { "Rabies" }, await ListAsync("PublicVaccinations", v => v["Vaccination"]));
         }
 
         [Fact]
@@ -189,6 +208,7 @@ namespace EldaNex.Tests
             phone.Tap((await InAsync(phone, "medicalRecordsLayout", "imagebutton"))[0]);
             await PickAsync(phone, "Add medical record", TempFile("old-record.pdf", 5, 5, 5));
             phone.Tap("Other");
+            await FinishRefusedAsync<PrivateInfoEditView>(phone);
             phone.Tap("Finish");
             await AnswerAsync(phone, "Changes saved!");
 
@@ -281,6 +301,17 @@ namespace EldaNex.Tests
             await phone.SettleAsync();
             phone.Pick(path);
             await phone.SettleAsync();
+        }
+
+        /// <summary>Taps Finish while the service no longer knows the session: the wizard stays open with an error.</summary>
+        private static async Task FinishRefusedAsync<TEdit>(Phone phone) where TEdit : Page
+        {
+            var token = Settings.AccessToken;
+            Settings.AccessToken = "unknown";
+            phone.Tap("Finish");
+            await AnswerAsync(phone, "Error");
+            Settings.AccessToken = token;
+            Assert.IsType<TEdit>(phone.CurrentPage);
         }
 
         private static string TempFile(string name, params byte[] bytes)

@@ -41,19 +41,19 @@ namespace EldaNex.ViewModels {
 				return new Command(async () => {
 
 					// avoid duplicate executions
-					if (IsBusy == true) return;
+					if (IsBusy) return;
 
 					IsBusy = true;
 
 					// check network connectivity
-					if (_apiServices.HasInternetConnection() != true) {
+					if (!_apiServices.HasInternetConnection()) {
 						await _page.DisplayAlert("No Internet access", "Check your connection and try again.", "Ok");
 						IsBusy = false;
 						return;
 					}
 
 					// check fields
-					if (String.IsNullOrWhiteSpace(Password) == true) {
+					if (String.IsNullOrWhiteSpace(Password)) {
 						await _page.DisplayAlert("Error", "Please, provide a password.", "Ok");
 						IsBusy = false;
 						return;
@@ -62,7 +62,7 @@ namespace EldaNex.ViewModels {
 					// call webservice
 					await _apiServices.LoginAsync(_lorsaniaUser.UserName, Password);
 
-					if (String.IsNullOrWhiteSpace(Settings.AccessToken) == true) {
+					if (String.IsNullOrWhiteSpace(Settings.AccessToken)) {
 						await _page.DisplayAlert("Error", "Invalid password.", "Ok");
 						IsBusy = false;
 					} else {

@@ -16,7 +16,7 @@ namespace EldaNex.ViewModels {
 		public override async void OnMessageReceived(ITagInfo tagInfo) {
 
 			// avoid duplicate executions
-			if (IsBusy == true) return;
+			if (IsBusy) return;
 			IsBusy = true;
 
 			if (tagInfo == null) {

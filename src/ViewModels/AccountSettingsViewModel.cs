@@ -376,13 +376,13 @@ namespace EldaNex.ViewModels
         #region Constructors
 
         /// <summary>
-        /// With refreshOnApearing, the user is reloaded every time the page appears. Otherwise it
+        /// With refreshOnAppearing, the user is reloaded every time the page appears. Otherwise it
         /// is loaded once, right here.
         /// </summary>
-        public AccountSettingsViewModel(Page page, bool refreshOnApearing = false)
+        public AccountSettingsViewModel(Page page, bool refreshOnAppearing = false)
         {
             _page = page;
-            if (refreshOnApearing)
+            if (refreshOnAppearing)
             {
                 // The handler is never detached, so it lives as long as the page does.
                 _page.Appearing += RefreshView;

@@ -54,14 +54,14 @@ namespace EldaNex.ViewModels
             InfoText = "Reading tag information...";
             // The ID is the tag's bytes as hex joined by dashes. It must match the format used by
             // the lookup and the login scan.
-            var Identifier = NFCUtils.ByteArrayToHexString(tagInfo.Identifier, "-");
+            var implantId = NFCUtils.ByteArrayToHexString(tagInfo.Identifier, "-");
 
-            var result = await _apiServices.GetLorsaniaUserByImplantIdAsync(Identifier);
+            var result = await _apiServices.GetLorsaniaUserByImplantIdAsync(implantId);
             // No user found means the implant is free, so it is written to the edit form. It is
             // saved only when the user later taps save.
             if (result == null)
             {
-                _viewModel.ImplantId = Identifier;
+                _viewModel.ImplantId = implantId;
                 await _page.Navigation.PopAsync();
             }
             else

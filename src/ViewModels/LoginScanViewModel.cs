@@ -52,8 +52,8 @@ namespace EldaNex.ViewModels
             InfoText = "Searching for a registered user...";
             // Uses the same dash-separated hex ID format as the implant edit scan, so lookups
             // match.
-            var Identifier = NFCUtils.ByteArrayToHexString(tagInfo.Identifier, "-");
-            var lorsaniaUser = await _apiServices.GetLorsaniaUserByImplantIdAsync(Identifier);
+            var implantId = NFCUtils.ByteArrayToHexString(tagInfo.Identifier, "-");
+            var lorsaniaUser = await _apiServices.GetLorsaniaUserByImplantIdAsync(implantId);
             if (lorsaniaUser == null)
             {
                 var result = await _page.DisplayAlert("Register", "There is no registered user with this implant ID. Do you want to register now?", "Yes", "No");
@@ -61,7 +61,7 @@ namespace EldaNex.ViewModels
                 {
                     // The new user gets a random GUID as Id and carries the scanned implant into
                     // registration.
-                    lorsaniaUser = new LorsaniaUser { Id = Guid.NewGuid().ToString(), ImplantId = Identifier };
+                    lorsaniaUser = new LorsaniaUser { Id = Guid.NewGuid().ToString(), ImplantId = implantId };
 
                     await _page.Navigation.PushAsync(new RegisterView(lorsaniaUser));
                     // Removes the scan page after pushing, so back from the next screen skips the

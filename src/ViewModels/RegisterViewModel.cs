@@ -189,8 +189,8 @@ namespace EldaNex.ViewModels
                             // Both posts run even if the first fails. Failure of either only shows
                             // an alert; registration is not rolled back.
                             bool publicLorsaniaUserResult = await _apiServices.PostPublicLorsaniaUserAsync(publicLorsaniaUser, token);
-                            bool privateimpliUserResult = await _apiServices.PostPrivateLorsaniaUserAsync(privateLorsaniaUser, token);
-                            if(!publicLorsaniaUserResult || !privateimpliUserResult)
+                            bool privateLorsaniaUserResult = await _apiServices.PostPrivateLorsaniaUserAsync(privateLorsaniaUser, token);
+                            if(!publicLorsaniaUserResult || !privateLorsaniaUserResult)
                             {
                                 // Error creating private and public data
                                 await _page.DisplayAlert("Error", "Error creating user public and private data. We will try to create them later. If the problem persists, please contact us on contact@helpdesk.example.", "Ok");

@@ -20,12 +20,9 @@ namespace EldaNex.Views
         /// Builds one row of the medical scan list: file name, editable date, and a delete button.
         /// Each row's BindingContext is expected to be a scan item exposing FileName and Date.
         /// </summary>
-        private object LoadDataTemplate()
+        private object CreateMedicalScanItem()
         {
-            Grid scanItem = new Grid()
-            {
-
-            };
+            Grid scanItem = new Grid();
 
             scanItem.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Auto) });
             scanItem.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });

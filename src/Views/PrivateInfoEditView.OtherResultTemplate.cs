@@ -6,11 +6,9 @@ namespace EldaNex.Views {
 		private sealed class OtherResultItemTemplate {
 			internal object[] parentValues;
 
-			internal object LoadDataTemplate() {
+			internal object CreateItem() {
 				Grid resItem = new Grid();
-				if (resItem.StyleId == null) {
-					resItem.StyleId = "otherResItem";
-				}
+				resItem.StyleId = "otherResItem";
 				resItem.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 				resItem.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
 				resItem.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
@@ -87,11 +85,6 @@ namespace EldaNex.Views {
 				}
 				return null;
 			}
-		}
-
-		private sealed class PageTemplateScope {
-			internal object[] parentValues;
-			internal PrivateInfoEditView root;
 		}
 	}
 }

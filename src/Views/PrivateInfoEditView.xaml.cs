@@ -81,10 +81,10 @@ namespace EldaNex.Views
             BindableLayout.SetItemTemplate(vaccinationsLayout, dataTemplate);
             BindableLayout.SetItemTemplate(medicationsLayout, CreateMedicationTemplate());
             BindableLayout.SetItemTemplate(medicalRecordsLayout, CreateMedicalRecordTemplate());
-            BindableLayout.SetItemTemplate(medicalScansLayout, new DataTemplate(LoadDataTemplate));
+            BindableLayout.SetItemTemplate(medicalScansLayout, new DataTemplate(CreateMedicalScanItem));
             BindableLayout.SetItemTemplate(bloodResultsLayout, CreateBloodResultItemTemplate());
             BindableLayout.SetItemTemplate(urineResultsLayout, CreateUrineResultItemTemplate());
-            BindableLayout.SetItemTemplate(otherResultsLayout, new DataTemplate(new OtherResultItemTemplate { parentValues = new object[] { this } }.LoadDataTemplate));
+            BindableLayout.SetItemTemplate(otherResultsLayout, new DataTemplate(new OtherResultItemTemplate { parentValues = new object[] { this } }.CreateItem));
             BindableLayout.SetItemTemplate(otherInformationsLayout, CreateOtherInfoItemTemplate());
 
             BindingContext = new PrivateInfoViewModel(this, privateLorsaniaUser);

@@ -15,8 +15,7 @@ namespace EldaNex.Views
             BindableLayout.SetItemTemplate(vaccinationsLayout, VaccinationItemTemplate);
             BindableLayout.SetItemTemplate(allergiesLayout, AllergyItemTemplate);
             BindableLayout.SetItemTemplate(medicationsLayout, MedicationItemTemplate);
-            // Passes the page itself and true, which the opening paragraph describes as selecting
-            // public mode.
+            // true reloads the data each time the page appears, so saved edits show on return.
             BindingContext = new PublicInfoViewModel(this, true);
         }
     }

@@ -1,5 +1,5 @@
 // Stands in for EldaNex's web service, which cannot be had here: an ASP.NET Core minimal API that
-// does the real work of the contract (shared/GAPS.md, "The web service contract") with its data in
+// does the real work of the contract that src/Services/ApiServices.cs calls, with its data in
 // memory: accounts with PBKDF2-hashed passwords and a mailed confirmation link, bearer tokens with an
 // expiry, records owned by the token's account, documents per account, and PDFs built with PdfPig.
 // JSON is in Newtonsoft.Json's default form (PascalCase names, enums as numbers), as the app's client uses.
